@@ -57,10 +57,8 @@ namespace MS_AutomateTask
                     Console.WriteLine("Creating task {0} of {1}", iRow, dt.Rows.Count - 1);
                     iRow++;
 
-                    // The names are crossed: sSN is read from UNITID_COL and sUnitID from SN_COL,
-                    // and they are passed to createTask in that order.
-                    string sSN = dr.ItemArray.GetValue(UNITID_COL).ToString();
-                    string sUnitID = dr.ItemArray.GetValue(SN_COL).ToString();                     
+                    string sSN = dr.ItemArray.GetValue(SN_COL).ToString();
+                    string sUnitID = dr.ItemArray.GetValue(UNITID_COL).ToString();                     
                     string sDesc = dr.ItemArray.GetValue(DESC_COL).ToString();
                     string sItemNumber = dr.ItemArray.GetValue(ITEM_COL).ToString();
                     double dQty = Convert.ToDouble(dr.ItemArray.GetValue(QTY2_COL));
