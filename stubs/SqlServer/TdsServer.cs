@@ -226,9 +226,6 @@ namespace SqlServerStandIn
                 case 0x0E:
                     ManageTransaction(r);
                     break;
-                case 0x06:
-                    WriteDone(TOKEN_DONE, 0x20, 0, 0);
-                    break;
                 default:
                     throw new NotSupportedException(String.Format("TDS message type 0x{0:X2} is not served.", bType));
             }
