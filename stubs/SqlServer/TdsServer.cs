@@ -550,17 +550,21 @@ namespace SqlServerStandIn
         }
 
 
+        /// <summary>
+        /// B_VARCHAR: the length in characters, then UCS-2.
+        /// </summary>
         static byte[] VarChar(string sValue)
         {
-            byte[] text = Encoding.Unicode.GetBytes(sValue);
-            return VarByte(text, sValue.Length);
+            byte[] result = VarByte(Encoding.Unicode.GetBytes(sValue));
+            result[0] = (byte)sValue.Length;
+            return result;
         }
 
 
-        static byte[] VarByte(byte[] value, int iLength = -1)
+        static byte[] VarByte(byte[] value)
         {
             byte[] result = new byte[value.Length + 1];
-            result[0] = (byte)(iLength < 0 ? value.Length : iLength);
+            result[0] = (byte)value.Length;
             value.CopyTo(result, 1);
             return result;
         }
