@@ -116,6 +116,7 @@ namespace MS_AutomateTask
 
             }
 
+            conn.Close();
             Console.WriteLine("");
             // Closing runs only after every row, and only for tasks whose transaction committed
             // and were added to ds.Tasks.
@@ -194,7 +195,7 @@ namespace MS_AutomateTask
 
                 // Request type and start time are formatted into the SQL text; DeAssemblyTime
                 // turns the current time into a day fraction.
-                strSQL = String.Format("INSERT INTO tblServiceRequest ([strShipTo],[strBillTo],[lngServiceRequestTypeID],[dtmServiceRequestStartDate],[dblServiceRequestStartTime],[memDescription], [strServiceRequestID]) " +
+                strSQL = String.Format(CultureInfo.InvariantCulture, "INSERT INTO tblServiceRequest ([strShipTo],[strBillTo],[lngServiceRequestTypeID],[dtmServiceRequestStartDate],[dblServiceRequestStartTime],[memDescription], [strServiceRequestID]) " +
                 " VALUES (@ShipTo,@BillTo,{0},CAST(GETDATE() as date),{1},@Description,@ServiceRequestID)", 
                 ds.PreferencesService[0].lDefaultRequestTypeID, DeAssemblyTime(DateTime.Now));
 
@@ -227,7 +228,7 @@ namespace MS_AutomateTask
                 // gives CD2.
                 strSQL += sDesc.Contains("waste")? String.Format("{0},", iTaskType_CD4) : String.Format("{0},", iTaskType_CD2); //based on solved spreadsheet path for toner tasks
                 strSQL = strSQL + ds.PreferencesService[0].lDefaultPriorityID.ToString() + ", ";
-                strSQL = strSQL + "CAST(GETDATE() as date), " + DeAssemblyTime(DateTime.Now).ToString() + ", ";
+                strSQL = strSQL + "CAST(GETDATE() as date), " + DeAssemblyTime(DateTime.Now).ToString(CultureInfo.InvariantCulture) + ", ";
                 // Scheduled time is fixed at 0.375 of a day, i.e. 09:00; only the date part of the
                 // CSV value is kept.
                 strSQL = strSQL + "'" + dtmScheduledDate.ToString("yyyy-MM-dd") + "', 0.375, ";
@@ -468,11 +469,11 @@ namespace MS_AutomateTask
                 //grab the information from the SQL DB
                 if (reader1.Read())
                 {
-                    intTaxGroupTypeID = Convert.ToInt32(reader1.GetValue(0).ToString());
+                    intTaxGroupTypeID = reader1.IsDBNull(0) ? 0 : Convert.ToInt32(reader1.GetValue(0).ToString());
                     strLabourRateID = reader1.GetValue(1).ToString();
                     strTravelRateID = reader1.GetValue(2).ToString();
-                    intLabourIncludedFlag = Convert.ToInt32(reader1.GetValue(3).ToString());
-                    intTravelIncludedFlag = Convert.ToInt32(reader1.GetValue(4).ToString());
+                    intLabourIncludedFlag = reader1.IsDBNull(3) ? 0 : Convert.ToInt32(reader1.GetValue(3).ToString());
+                    intTravelIncludedFlag = reader1.IsDBNull(4) ? 0 : Convert.ToInt32(reader1.GetValue(4).ToString());
                 }
 
                 reader1.Close();
@@ -493,8 +494,8 @@ namespace MS_AutomateTask
             try
             {
                 Boolean result = false;
-                // dQty is formatted into the SQL with the current culture.
-                string strSQL = String.Format("SELECT tblInventoryStockProf.KeyID FROM tblInventoryStockProf WHERE(((tblInventoryStockProf.ItemNumber) = @ItemNumber) AND((tblInventoryStockProf.WarehouseID) = 'MAIN') AND((tblInventoryStockProf.QuantityInStock) >= {0}))", dQty);
+                // dQty is formatted into the SQL with the invariant culture.
+                string strSQL = String.Format(CultureInfo.InvariantCulture, "SELECT tblInventoryStockProf.KeyID FROM tblInventoryStockProf WHERE(((tblInventoryStockProf.ItemNumber) = @ItemNumber) AND((tblInventoryStockProf.WarehouseID) = 'MAIN') AND((tblInventoryStockProf.QuantityInStock) >= {0}))", dQty);
 
                 if(Program.bDEBUG) { Program.WriteToFile(strSQL); }
                 command.CommandText = strSQL;
@@ -551,15 +552,15 @@ namespace MS_AutomateTask
                 // empty, and the insert still goes ahead.
                 if (reader1.HasRows)
                 {
-                    fCost = Convert.ToDouble(reader1["Cost"]);
-                    fPrice = Convert.ToDouble(reader1["Retail"]);
+                    fCost = reader1["Cost"] is DBNull ? 0 : Convert.ToDouble(reader1["Cost"]);
+                    fPrice = reader1["Retail"] is DBNull ? 0 : Convert.ToDouble(reader1["Retail"]);
                     sDescription = reader1["Description"].ToString();
                 }
 
                 reader1.Close();
 
                 //now add the part to tblServiceTaskPartsUsed
-                strSQL = String.Format("INSERT INTO tblServiceTaskPartsUsed ([lngTaskID],[strItemNumber],[dblQuantity],[dblAvgCost],[dblAvgRetail],[dblPriceConverted], [strDescription]) " +
+                strSQL = String.Format(CultureInfo.InvariantCulture, "INSERT INTO tblServiceTaskPartsUsed ([lngTaskID],[strItemNumber],[dblQuantity],[dblAvgCost],[dblAvgRetail],[dblPriceConverted], [strDescription]) " +
                     "VALUES ({0},@ItemNumber,{1},{2},{3},{3},@Description)", lTaskID, dQty, fCost, fPrice);
 
                 if(Program.bDEBUG) { Program.WriteToFile(strSQL); }
@@ -578,7 +579,7 @@ namespace MS_AutomateTask
 
                 //==========================  INSERT INTO PARTS USED DETAIL ================
                 //now add the part to tblServiceTaskPartsUsedDetail
-                strSQL = String.Format("INSERT INTO tblServiceTaskPartsUsedDetail (lngLineNumber, strWarehouseID, dblQuantity, dblCost, dblPrice, dblPriceConverted) " +
+                strSQL = String.Format(CultureInfo.InvariantCulture, "INSERT INTO tblServiceTaskPartsUsedDetail (lngLineNumber, strWarehouseID, dblQuantity, dblCost, dblPrice, dblPriceConverted) " +
                 "VALUES({0}, 'MAIN', {1}, {2},{3},{3})", lServiceTaskPartsUsedID, dQty, fCost, fPrice);
 
                 if(Program.bDEBUG) { Program.WriteToFile(strSQL); }
@@ -589,7 +590,7 @@ namespace MS_AutomateTask
 
 
                 //now subtract the amount used from tblInventoryStockProf
-                strSQL = String.Format("UPDATE tblInventoryStockProf SET QuantityInStock = ([QuantityInStock] - {0}) WHERE ItemNumber=@ItemNumber AND WarehouseID='MAIN'", dQty);
+                strSQL = String.Format(CultureInfo.InvariantCulture, "UPDATE tblInventoryStockProf SET QuantityInStock = ([QuantityInStock] - {0}) WHERE ItemNumber=@ItemNumber AND WarehouseID='MAIN'", dQty);
 
                 if(Program.bDEBUG) { Program.WriteToFile(strSQL); }
                 command.CommandText = strSQL;
@@ -599,7 +600,7 @@ namespace MS_AutomateTask
 
 
                 //now subtract the amount used from tblInventory
-                strSQL = String.Format("UPDATE tblInventory SET dblQIS = ([dblQIS] - {0}) WHERE ItemNumber=@ItemNumber", dQty);
+                strSQL = String.Format(CultureInfo.InvariantCulture, "UPDATE tblInventory SET dblQIS = ([dblQIS] - {0}) WHERE ItemNumber=@ItemNumber", dQty);
 
                 if(Program.bDEBUG) { Program.WriteToFile(strSQL); }
                 command.CommandText = strSQL;
