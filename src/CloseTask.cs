@@ -23,7 +23,7 @@ namespace ServiceTaskClose
                         " WHERE lngServiceTaskID = @TaskID AND dtmServiceTaskClosedDate IS NULL";
 
                     SqlCommand command = new SqlCommand(strSQL, conn);
-                    command.Parameters.AddWithValue("@ClosedTime", TaskProcessor.DeAssemblyTime(DateTime.Now));
+                    command.Parameters.AddWithValue("@ClosedTime", TaskProcessor.TimeToDayFraction(DateTime.Now));
                     command.Parameters.AddWithValue("@User", user ?? "");
                     command.Parameters.AddWithValue("@TaskID", taskId);
 

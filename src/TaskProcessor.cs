@@ -193,11 +193,11 @@ namespace MS_AutomateTask
                 //=========== NEW SERVICE REQUEST ==========
                 string sServiceRequestNumber = getNextServiceRequestNumber(command, sqlTrans);        
 
-                // Request type and start time are formatted into the SQL text; DeAssemblyTime
+                // Request type and start time are formatted into the SQL text; TimeToDayFraction
                 // turns the current time into a day fraction.
                 strSQL = String.Format(CultureInfo.InvariantCulture, "INSERT INTO tblServiceRequest ([strShipTo],[strBillTo],[lngServiceRequestTypeID],[dtmServiceRequestStartDate],[dblServiceRequestStartTime],[memDescription], [strServiceRequestID]) " +
                 " VALUES (@ShipTo,@BillTo,{0},CAST(GETDATE() as date),{1},@Description,@ServiceRequestID)", 
-                ds.PreferencesService[0].lDefaultRequestTypeID, DeAssemblyTime(DateTime.Now));
+                ds.PreferencesService[0].lDefaultRequestTypeID, TimeToDayFraction(DateTime.Now));
 
                 if(Program.bDEBUG) { Program.WriteToFile(strSQL); }
                 command.CommandText = strSQL;
@@ -228,7 +228,7 @@ namespace MS_AutomateTask
                 // gives CD2.
                 strSQL += sDesc.Contains("waste")? String.Format("{0},", iTaskType_CD4) : String.Format("{0},", iTaskType_CD2); //based on solved spreadsheet path for toner tasks
                 strSQL = strSQL + ds.PreferencesService[0].lDefaultPriorityID.ToString() + ", ";
-                strSQL = strSQL + "CAST(GETDATE() as date), " + DeAssemblyTime(DateTime.Now).ToString(CultureInfo.InvariantCulture) + ", ";
+                strSQL = strSQL + "CAST(GETDATE() as date), " + TimeToDayFraction(DateTime.Now).ToString(CultureInfo.InvariantCulture) + ", ";
                 // Scheduled time is fixed at 0.375 of a day, i.e. 09:00; only the date part of the
                 // CSV value is kept.
                 strSQL = strSQL + "'" + dtmScheduledDate.ToString("yyyy-MM-dd") + "', 0.375, ";
@@ -433,12 +433,12 @@ namespace MS_AutomateTask
         /// Time of day as a fraction of 24 hours to the minute, e.g. 09:00 gives 0.375 and 18:30
         /// gives 0.7708.
         /// </summary>
-        public static double DeAssemblyTime(DateTime datetime)
+        public static double TimeToDayFraction(DateTime datetime)
         {
             double fHour = datetime.Hour;
             double fMins = datetime.Minute;
-            double fAssemblyMins = fMins / 60;
-            fHour = fHour + fAssemblyMins;
+            double fHourFraction = fMins / 60;
+            fHour = fHour + fHourFraction;
             double Total;
             Total = fHour / 24;
 

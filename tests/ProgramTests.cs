@@ -56,9 +56,9 @@ namespace MS_TonerTaskProcessor.Tests
 
 
         [Fact]
-        public void DeAssemblyTimeGivesTheFractionOfTheDay()
+        public void TimeToDayFractionGivesTheFractionOfTheDay()
         {
-            Assert.Equal(0.375, TaskProcessor.DeAssemblyTime(new DateTime(2024, 3, 5, 9, 0, 0)));
+            Assert.Equal(0.375, TaskProcessor.TimeToDayFraction(new DateTime(2024, 3, 5, 9, 0, 0)));
         }
     }
 }
