@@ -212,7 +212,7 @@ namespace MS_AutomateTask
 
                 //now retrieve the ID of the new service request
                 command.CommandText = "SELECT @@IDENTITY";
-                int sServiceRequestID = Convert.ToInt32(command.ExecuteScalar());
+                int lServiceRequestID = Convert.ToInt32(command.ExecuteScalar());
 
 
 
@@ -222,7 +222,7 @@ namespace MS_AutomateTask
                 " Values(";
 
                 strSQL = strSQL + "@TaskNumber, ";
-                strSQL = strSQL + sServiceRequestID.ToString() + ", ";
+                strSQL = strSQL + lServiceRequestID.ToString() + ", ";
                 strSQL = strSQL + lSEID.ToString() + ", ";
                 // A description containing "waste" (case-sensitive) gives task type CD4, any other
                 // gives CD2.
