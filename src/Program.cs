@@ -36,10 +36,10 @@ namespace MS_AutomateTask
                 // The first argument holds login, log path, CSV path and connection string joined
                 // by "|||"; fewer than four parts throws before any processing.
                 string[] param = args[0].Split(seperator, StringSplitOptions.None);
-                string sLogin = param[0].ToString();
-                sLogPath = param[1].ToString();
-                string sFilePath = param[2].ToString();
-                string conn = param[3].ToString();
+                string sLogin = param[0];
+                sLogPath = param[1];
+                string sFilePath = param[2];
+                string conn = param[3];
 
                 Assembly asm = Assembly.GetExecutingAssembly();
                 AssemblyName asmName = asm.GetName();

@@ -439,10 +439,8 @@ namespace MS_AutomateTask
             double fMins = datetime.Minute;
             double fHourFraction = fMins / 60;
             fHour = fHour + fHourFraction;
-            double Total;
-            Total = fHour / 24;
 
-            return Total;
+            return fHour / 24;
         }
 
 
@@ -633,7 +631,7 @@ namespace MS_AutomateTask
                 if (reader1.HasRows)
                 {
 
-                    sResult = Convert.ToString(reader1.GetValue(0).ToString());
+                    sResult = reader1.GetValue(0).ToString();
 
                 }
 
